@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using UsbDeviceInfo;
+
+namespace UsbDeviceScannerInterface {
+	public interface IUsbDeviceScanner {
+		event Action<UsbHidDeviceInfo> FenlarioUsbHidDeviceAdded;
+		event Action<UsbHidDeviceInfo> FenlarioUsbHidDeviceRemoved;
+
+		IEnumerable<UsbHidDeviceInfo> AttachedFenlarioHidDevices { get; }
+
+		void Start();
+	}
+}
