@@ -20,7 +20,6 @@ namespace StandInSoftphones {
 			SoftphoneName = softphoneName;
 			Id = id;
 			IsLyncSoftphone = isLyncSoftphone;
-			IsSetPresenceSupported = isLyncSoftphone;
 		}
 
 		public event PropertyChangedEventHandler PropertyChanged;
@@ -32,7 +31,7 @@ namespace StandInSoftphones {
 		public bool IsSoftphoneInstalled { get { return true; } }
 		public bool IsLyncSoftphone { get; }
 		public bool IsStarted { get; private set; }
-		public bool IsSetPresenceSupported { get; }
+		public bool IsSetPresenceSupported { get { return IsLyncSoftphone; } }
 
 		public bool SetPresenceEnabled {
 			get { return setPresenceEnabled; }
