@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Threading;
 using Xunit;
 
 namespace SoftphoneIntegrations.Tests {
@@ -21,7 +22,7 @@ namespace SoftphoneIntegrations.Tests {
 			readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 			public readonly Dictionary<string, JsonNode> Status = new Dictionary<string, JsonNode>();
 
-			public Child(string folder, string usbDevicesFile = null) {
+			public Child(string folder, string usbDevicesFile = null, bool read = true) {
 				var info = new ProcessStartInfo("mono", Path.Combine(folder, "SoftphoneIntegrations.exe")) {
 					RedirectStandardInput = true,
 					RedirectStandardOutput = true,
@@ -29,8 +30,22 @@ namespace SoftphoneIntegrations.Tests {
 				};
 				info.Environment["USB_DEVICES_FILE"] = usbDevicesFile;
 				process = Process.Start(info);
+				if (false == read) {
+					process.StandardOutput.Close();
+					return;
+				}
 				process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
 				process.BeginOutputReadLine();
+			}
+
+			public bool Logged(string text) {
+				string log = Path.Combine(process.StartInfo.WorkingDirectory, "SoftphoneIntegrations.log");
+				return SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllText(log).Contains(text), 20000);
+			}
+
+			public bool ExitsWhenInputCloses() {
+				process.StandardInput.Close();
+				return process.WaitForExit(20000);
 			}
 
 			public void Send(params string[] commands) {
@@ -64,7 +79,7 @@ namespace SoftphoneIntegrations.Tests {
 				return (string)Status[name]["information"];
 			}
 
-			// Killed before its stdin is closed: once stdin is closed the input loop spins and fills the log
+			// Killed when a test is done with it, as it runs until its stdin is closed
 			public void Dispose() {
 				process.Kill();
 				process.WaitForExit();
@@ -97,6 +112,14 @@ namespace SoftphoneIntegrations.Tests {
 
 			child.Send(Start, "{\"type\":\"SetPreferredSoftphone\",\"id\":\"not a guid\"}", List);
 			Assert.DoesNotContain(child.Until("ActiveSoftphoneIntegrationsResponse"), line => (string)line["type"] == "Start");
+			Assert.True(child.ExitsWhenInputCloses());
+		}
+
+		[Fact]
+		public void StartIsDoneWhenTheParentStopsReading() {
+			using var child = new Child(ProgramFolder, read: false);
+			child.Send(Start, List);
+			Assert.True(child.Logged("Got console input: " + List));
 		}
 
 		[Fact]

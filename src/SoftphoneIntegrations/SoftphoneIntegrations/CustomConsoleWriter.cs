@@ -17,18 +17,20 @@ namespace SoftphoneIntegrations {
 
 		public override void WriteLine(string value) {
 			semaphore.Wait();
-			if (false == value.StartsWith(MagicPrefix)) {
+			try {
+				if (false == value.StartsWith(MagicPrefix)) {
+					return;
+				}
+
+				value = value.Substring(MagicPrefix.Length);
+
+				ConsoleColor originalForeground = Console.ForegroundColor;
+				Console.ForegroundColor = ConsoleColor.Gray;
+				originalConsoleStream.WriteLine(value);
+				Console.ForegroundColor = originalForeground;
+			} finally {
 				semaphore.Release();
-				return;
 			}
-
-			value = value.Substring(MagicPrefix.Length);
-
-			ConsoleColor originalForeground = Console.ForegroundColor;
-			Console.ForegroundColor = ConsoleColor.Gray;
-			originalConsoleStream.WriteLine(value);
-			Console.ForegroundColor = originalForeground;
-			semaphore.Release();
 		}
 
 		public override Encoding Encoding {

@@ -63,6 +63,9 @@ namespace SoftphoneIntegrations {
 
             while (true) {
                 string input = Console.ReadLine();
+                if (input == null) {
+                    break;
+                }
                 Logger.Write("Got console input: " + input);
 
                 if (false == String.IsNullOrEmpty(input)) {
