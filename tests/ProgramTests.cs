@@ -15,6 +15,7 @@ namespace SoftphoneIntegrations.Tests {
 		const string Lync = "2c0dbb5e-e43f-42ea-b31a-f7f943d4eace";
 		const string Start = "{\"type\":\"Start\"}";
 		const string List = "{\"type\":\"RequestActiveSoftphoneIntegrations\"}";
+		const int Wait = 20000;
 		static readonly string ProgramFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../bin"));
 
 		class Child : IDisposable {
@@ -40,12 +41,12 @@ namespace SoftphoneIntegrations.Tests {
 
 			public bool Logged(string text) {
 				string log = Path.Combine(process.StartInfo.WorkingDirectory, "SoftphoneIntegrations.log");
-				return SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllText(log).Contains(text), 20000);
+				return SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllText(log).Contains(text), Wait);
 			}
 
 			public bool ExitsWhenInputCloses() {
 				process.StandardInput.Close();
-				return process.WaitForExit(20000);
+				return process.WaitForExit(Wait);
 			}
 
 			public void Send(params string[] commands) {
@@ -64,7 +65,7 @@ namespace SoftphoneIntegrations.Tests {
 				var read = new List<JsonNode>();
 				JsonNode line;
 				do {
-					Assert.True(lines.TryTake(out string text, 20000), "no answer");
+					Assert.True(lines.TryTake(out string text, Wait), "no answer");
 					line = JsonNode.Parse(text);
 					Assert.NotNull(line["type"]);
 					if ((string)line["type"] == "StatusUpdateEvent") {
